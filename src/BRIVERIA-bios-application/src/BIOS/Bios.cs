@@ -225,7 +225,7 @@ namespace BIOS
 				ftpon.Method = WebRequestMethods.Ftp.DownloadFile;
 				FtpWebResponse response = (FtpWebResponse)ftpon.GetResponse() ;
 
-				FileStream output = new FileStream(downloadPath + "\\" + fileName , FileMode.Create);
+				FileStream output = new FileStream(Path.Combine(downloadPath, fileName) , FileMode.Create);
 			
 				Stream truestream = response.GetResponseStream();
 							

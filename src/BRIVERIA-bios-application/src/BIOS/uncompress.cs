@@ -27,7 +27,7 @@ namespace BIOS
         public bool uncompress(string zipFileName, string targetPath)
         {
             AswmEntDebug.WriteLine("Ziped BIOS Path : " + zipFileName, DebugSource.Function);
-            string zipName = zipFileName.Substring(zipFileName.LastIndexOf('\\') + 1);
+            string zipName = Path.GetFileName(zipFileName);
             AswmEntDebug.WriteLine("<zipName >" + zipName, DebugSource.Function);
 
             string errorName = string.Empty;
@@ -49,7 +49,7 @@ namespace BIOS
                         {
                             errorName = theEntry.Name;
                             AswmEntDebug.WriteLine(string.Format("UnCompress Full Name : {0} , Entry Name : {1}", directoryInfo.FullName, theEntry.Name), DebugSource.Function);
-                            using (FileStream streamWriter = new FileStream(directoryInfo.FullName + "\\" + theEntry.Name, FileMode.Create))
+                            using (FileStream streamWriter = new FileStream(Path.Combine(directoryInfo.FullName, theEntry.Name), FileMode.Create))
                             {
                                 while (true)
                                 {
@@ -119,7 +119,7 @@ namespace BIOS
         {
             bool bFindHeader = false;
             bool bFindData = false;
-            string zipName = zipFileName.Substring(zipFileName.LastIndexOf('\\') + 1);
+            string zipName = Path.GetFileName(zipFileName);
             AswmEntDebug.WriteLine("<zipName >" + zipName, DebugSource.Function);
             string errorName = string.Empty;
             int size = BUFSIZE;
@@ -255,7 +255,7 @@ namespace BIOS
         public bool getZipPEBiosInfo(string extractPath, string zipFileName, ref string model, ref string version, ref string date, ref string systemflag)
         {
             bool bFindData = false;
-            string zipName = zipFileName.Substring(zipFileName.LastIndexOf('\\') + 1);
+            string zipName = Path.GetFileName(zipFileName);
             AswmEntDebug.WriteLine("<zipName >" + zipName, DebugSource.Function);
             string errorName = string.Empty;
             int size = BUFSIZE;
