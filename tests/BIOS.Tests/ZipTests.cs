@@ -1,0 +1,105 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
+using Xunit;
+
+namespace BIOS.Tests
+{
+    public class ZipTests : IDisposable
+    {
+        private readonly string folder = Directory.CreateTempSubdirectory("bios").FullName;
+        private readonly Bios bios = new Bios();
+        private string model = "", version = "", date = "";
+
+        public void Dispose()
+        {
+            Directory.Delete(folder, true);
+        }
+
+        // a ROM image with the $ASUSAMI$ stamp at the given offset
+        public static byte[] rom(int offset)
+        {
+            byte[] stamp = Encoding.ASCII.GetBytes("$ASUSAMI$\u0001P5Q-PRO\u00000801\u00002008/07/01");
+            byte[] data = new byte[offset + stamp.Length + 64];
+            stamp.CopyTo(data, offset);
+            return data;
+        }
+
+        private void assertStamp()
+        {
+            Assert.Equal(("P5Q-PRO".PadRight(20, '\0'), "0801", "2008/07/01"), (model, version, date));
+        }
+
+        [Fact]
+        public void compressThenReadStampFromZip()
+        {
+            string romFile = Path.Combine(folder, "P5Q.ROM");
+            string zipFile = Path.Combine(folder, "P5Q0801.zip");
+            File.WriteAllBytes(romFile, rom(5000));
+
+            Assert.True(bios.compress(romFile, zipFile));
+            Assert.True(bios.getZipBiosInfo(zipFile, ref model, ref version, ref date));
+            assertStamp();
+        }
+
+        [Fact]
+        public void readStampFromRom()
+        {
+            string romFile = Path.Combine(folder, "P5Q.ROM");
+            File.WriteAllBytes(romFile, rom(5000));
+
+            Assert.True(bios.getRomBiosInfo(romFile, ref model, ref version, ref date));
+            assertStamp();
+        }
+
+        [Fact]
+        public void readStampSplitAcrossBuffers()
+        {
+            // the header ends in the first 2048-byte block, its data runs into the next
+            string romFile = Path.Combine(folder, "P5Q.CAP");
+            string zipFile = Path.Combine(folder, "P5Q.zip");
+            File.WriteAllBytes(romFile, rom(2000));
+
+            Assert.True(bios.getRomBiosInfo(romFile, ref model, ref version, ref date));
+            assertStamp();
+            model = version = date = "";
+            Assert.True(bios.compress(romFile, zipFile));
+            Assert.True(bios.getZipBiosInfo(zipFile, ref model, ref version, ref date));
+            assertStamp();
+        }
+
+        [Fact]
+        public void uncompressWritesOnlyRomAndCap()
+        {
+            string zipFile = Path.Combine(folder, "P5Q0801.zip");
+            string target = Path.Combine(folder, "out");
+            using (ZipArchive zip = ZipFile.Open(zipFile, ZipArchiveMode.Create))
+            {
+                foreach (string name in new[] { "P5Q.ROM", "P5Q.cap", "readme.txt" })
+                {
+                    using (StreamWriter writer = new StreamWriter(zip.CreateEntry(name).Open()))
+                        writer.Write(name + new string('x', 3000));
+                }
+            }
+
+            Assert.True(bios.uncompress(zipFile, target));
+            Assert.Equal(new[] { "P5Q.cap", "P5Q.ROM" }, Directory.GetFiles(target).Select(Path.GetFileName).Order());
+            Assert.Equal("P5Q.ROM" + new string('x', 3000), File.ReadAllText(Path.Combine(target, "P5Q.ROM")));
+        }
+
+        [Fact]
+        public void noStampOrWrongFileGivesFalse()
+        {
+            string plain = Path.Combine(folder, "P5Q.ROM");
+            string other = Path.Combine(folder, "P5Q.BIN");
+            File.WriteAllBytes(plain, new byte[5000]);
+            File.WriteAllBytes(other, rom(100));
+
+            Assert.False(bios.getRomBiosInfo(plain, ref model, ref version, ref date));
+            Assert.False(bios.getRomBiosInfo(other, ref model, ref version, ref date));
+            Assert.False(bios.getZipBiosInfo(Path.Combine(folder, "missing.zip"), ref model, ref version, ref date));
+        }
+    }
+}
