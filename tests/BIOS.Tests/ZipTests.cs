@@ -19,7 +19,7 @@ namespace BIOS.Tests
         }
 
         // a ROM image with the $ASUSAMI$ stamp at the given offset
-        public static byte[] rom(int offset)
+        private static byte[] rom(int offset)
         {
             byte[] stamp = Encoding.ASCII.GetBytes("$ASUSAMI$\u0001P5Q-PRO\u00000801\u00002008/07/01");
             byte[] data = new byte[offset + stamp.Length + 64];
@@ -32,35 +32,14 @@ namespace BIOS.Tests
             Assert.Equal(("P5Q-PRO".PadRight(20, '\0'), "0801", "2008/07/01"), (model, version, date));
         }
 
-        [Fact]
-        public void compressThenReadStampFromZip()
+        [Theory]
+        [InlineData(5000)] // the stamp inside one 2048-byte block
+        [InlineData(2000)] // the header ends in one block, its data runs into the next
+        public void readStampFromRomAndCompressedZip(int offset)
         {
             string romFile = Path.Combine(folder, "P5Q.ROM");
             string zipFile = Path.Combine(folder, "P5Q0801.zip");
-            File.WriteAllBytes(romFile, rom(5000));
-
-            Assert.True(bios.compress(romFile, zipFile));
-            Assert.True(bios.getZipBiosInfo(zipFile, ref model, ref version, ref date));
-            assertStamp();
-        }
-
-        [Fact]
-        public void readStampFromRom()
-        {
-            string romFile = Path.Combine(folder, "P5Q.ROM");
-            File.WriteAllBytes(romFile, rom(5000));
-
-            Assert.True(bios.getRomBiosInfo(romFile, ref model, ref version, ref date));
-            assertStamp();
-        }
-
-        [Fact]
-        public void readStampSplitAcrossBuffers()
-        {
-            // the header ends in the first 2048-byte block, its data runs into the next
-            string romFile = Path.Combine(folder, "P5Q.CAP");
-            string zipFile = Path.Combine(folder, "P5Q.zip");
-            File.WriteAllBytes(romFile, rom(2000));
+            File.WriteAllBytes(romFile, rom(offset));
 
             Assert.True(bios.getRomBiosInfo(romFile, ref model, ref version, ref date));
             assertStamp();
