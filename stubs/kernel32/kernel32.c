@@ -32,9 +32,9 @@ static long offsetOf(const module *m, uint32_t rva)
 
     for (uint32_t i = 0; i < count && section + 40 <= m->image + m->size; i++, section += 40)
     {
-        uint32_t address = read32(section + 12), rawSize = read32(section + 16);
-        if (rva >= address && rva - address < rawSize && read32(section + 20) + (rva - address) < (uint32_t)m->size)
-            return read32(section + 20) + (rva - address);
+        uint32_t address = read32(section + 12), rawSize = read32(section + 16), raw = read32(section + 20);
+        if (rva >= address && rva - address < rawSize && raw + (rva - address) < (uint32_t)m->size)
+            return raw + (rva - address);
     }
     return -1;
 }
