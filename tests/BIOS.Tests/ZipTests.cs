@@ -69,6 +69,37 @@ namespace BIOS.Tests
         }
 
         [Fact]
+        public void failedUncompressKeepsFilesOutsideTarget()
+        {
+            string target = Path.Combine(folder, "out");
+            string outside = Path.Combine(folder, "zip", "evil.ROM");
+            string zipFile = Path.Combine(folder, "zip", "P5Q0801.zip");
+            Directory.CreateDirectory(Path.GetDirectoryName(zipFile));
+            using (ZipArchive zip = ZipFile.Open(zipFile, ZipArchiveMode.Create))
+                zip.CreateEntry("../zip/evil.ROM");
+            Assert.False(bios.uncompress(zipFile, target));
+            Assert.False(File.Exists(outside));
+
+            // a stored entry whose data no longer matches its CRC
+            string rom = Path.Combine(folder, "zip", "P5Q.ROM");
+            File.WriteAllText(rom, "source");
+            File.Delete(zipFile);
+            using (ZipArchive zip = ZipFile.Open(zipFile, ZipArchiveMode.Create))
+            {
+                using (StreamWriter writer = new StreamWriter(zip.CreateEntry("P5Q.ROM", CompressionLevel.NoCompression).Open()))
+                    writer.Write(new string('x', 5000));
+            }
+            byte[] bytes = File.ReadAllBytes(zipFile);
+            bytes[Array.IndexOf(bytes, (byte)'x') + 4000] = (byte)'y';
+            File.WriteAllBytes(zipFile, bytes);
+            Assert.False(bios.uncompress(zipFile, target));
+            Assert.True(File.Exists(rom));
+            Assert.False(File.Exists(Path.Combine(target, "P5Q.ROM")));
+
+            Assert.False(bios.uncompress(Path.Combine(folder, "missing.zip"), target));
+        }
+
+        [Fact]
         public void noStampOrWrongFileGivesFalse()
         {
             string plain = Path.Combine(folder, "P5Q.ROM");

@@ -47,10 +47,13 @@ namespace BIOS
                         if (theEntry.Name.Substring(theEntry.Name.Length - 3, 3).ToUpper() == ExtName
                             || theEntry.Name.Substring(theEntry.Name.Length - 3, 3).ToUpper() == ExtName2)
                         {
-                            errorName = theEntry.Name;
                             AswmEntDebug.WriteLine(string.Format("UnCompress Full Name : {0} , Entry Name : {1}", directoryInfo.FullName, theEntry.Name), DebugSource.Function);
-                            using (FileStream streamWriter = new FileStream(Path.Combine(directoryInfo.FullName, theEntry.Name), FileMode.Create))
+                            string entryPath = Path.GetFullPath(Path.Combine(directoryInfo.FullName, theEntry.Name));
+                            if (!entryPath.StartsWith(Path.GetFullPath(directoryInfo.FullName + Path.DirectorySeparatorChar), StringComparison.Ordinal))
+                                throw new IOException("Entry outside the target folder : " + theEntry.Name);
+                            using (FileStream streamWriter = new FileStream(entryPath, FileMode.Create))
                             {
+                                errorName = entryPath;
                                 while (true)
                                 {
                                     size = s.Read(data, 0, data.Length);
@@ -70,9 +73,10 @@ namespace BIOS
             catch (Exception e)
             {
                 AswmEntDebug.WriteLine("<uncompress>: " + e.Message, DebugSource.Function);
-                string del = zipFileName.Replace(zipName, errorName);
+                string del = errorName;
                 AswmEntDebug.WriteLine("delete " + del, DebugSource.Function);
-                File.Delete(del);
+                if (File.Exists(del))
+                    File.Delete(del);
                 return false;
             }
 
