@@ -237,7 +237,7 @@ namespace BIOS
 				readCount = truestream.Read(buffer, 0, BUFSIZE);
 				total_size += readCount;
 			
-				double nn = total_size / 2048 ;
+				double nn = total_size / BUFSIZE ;
 				intTemp1 = intTemp;
 				intTemp = (int)(nn / size * 100) ;
 			
@@ -252,7 +252,7 @@ namespace BIOS
 					readCount = truestream.Read(buffer, 0, BUFSIZE);
 					total_size += readCount;
 				
-					intTemp = (int)(total_size/2048/size*100) ;
+					intTemp = (int)(total_size/BUFSIZE/size*100) ;
 				
 					if(intTemp != intTemp1)
 					{
