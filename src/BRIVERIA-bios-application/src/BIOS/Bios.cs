@@ -61,7 +61,7 @@ namespace BIOS
 
 			try
 			{
-				FtpWebRequest req = (FtpWebRequest)WebRequest.Create(new Uri("ftp://" + ftpPath));;
+				FtpWebRequest req = (FtpWebRequest)WebRequest.Create(new Uri("ftp://" + ftpPath));
 
 				req.UseBinary = true;
 				req.KeepAlive = true;
@@ -283,7 +283,7 @@ namespace BIOS
 		{
 			try
 			{
-			    FtpWebRequest ftpon = (FtpWebRequest)WebRequest.Create(new Uri("ftp://" + ftp));;
+			    FtpWebRequest ftpon = (FtpWebRequest)WebRequest.Create(new Uri("ftp://" + ftp));
 			    ftpon.Credentials = new NetworkCredential("anonymous", "user@vendor.example");
 			    ftpon.Method = WebRequestMethods.Ftp.PrintWorkingDirectory ;
 			    ftpon.GetResponse().Close();

@@ -73,10 +73,9 @@ namespace BIOS
             catch (Exception e)
             {
                 AswmEntDebug.WriteLine("<uncompress>: " + e.Message, DebugSource.Function);
-                string del = errorName;
-                AswmEntDebug.WriteLine("delete " + del, DebugSource.Function);
-                if (File.Exists(del))
-                    File.Delete(del);
+                AswmEntDebug.WriteLine("delete " + errorName, DebugSource.Function);
+                if (File.Exists(errorName))
+                    File.Delete(errorName);
                 return false;
             }
 
@@ -125,7 +124,6 @@ namespace BIOS
             bool bFindData = false;
             string zipName = Path.GetFileName(zipFileName);
             AswmEntDebug.WriteLine("<zipName >" + zipName, DebugSource.Function);
-            string errorName = string.Empty;
             int size = BUFSIZE;
             byte[] data = new byte[BUFSIZE];
 
@@ -152,7 +150,6 @@ namespace BIOS
                         if (theEntry.Name.Substring(theEntry.Name.Length - 3, 3).ToUpper() == ExtName
                            || theEntry.Name.Substring(theEntry.Name.Length - 3, 3).ToUpper() == ExtName2)
                         {
-                            errorName = theEntry.Name;
                             do
                             {
                                 size = s.Read(data, 0, data.Length);
@@ -235,7 +232,6 @@ namespace BIOS
                         iSize2 = 0;
                         i++;
 
-                        iSize2 = 0;
                         while (iSize2 < 10)
                         {
                             szDate[iSize2] = pBuf[i];
@@ -261,7 +257,6 @@ namespace BIOS
             bool bFindData = false;
             string zipName = Path.GetFileName(zipFileName);
             AswmEntDebug.WriteLine("<zipName >" + zipName, DebugSource.Function);
-            string errorName = string.Empty;
             int size = BUFSIZE;
             byte[] data;
 
@@ -282,7 +277,6 @@ namespace BIOS
                         string checkExtension = theEntry.Name.Substring(theEntry.Name.Length - 3, 3).ToUpper();
                         if (checkExtension == ExtName || checkExtension == ExtName2)
                         {
-                            errorName = theEntry.Name;
                             data = new byte[theEntry.Size];
                             size = s.Read(data, 0, (int)theEntry.Size);
 
@@ -422,7 +416,6 @@ namespace BIOS
 
             int i = 0;
             int iSize1 = 0, iSize2 = 0;
-            int iOffset = 0;
             if (System.IO.File.Exists(romFile))
             {
                 if (romFile.Substring(romFile.Length - 3, 3).ToUpper() == ExtName
@@ -493,7 +486,6 @@ namespace BIOS
                                 }
                                 else
                                 {
-                                    iOffset += data.Length;
                                     continue;
                                 }
 
@@ -528,7 +520,6 @@ namespace BIOS
                             iSize2 = 0;
                             i++;
 
-                            iSize2 = 0;
                             while (iSize2 < 10)
                             {
                                 szDate[iSize2] = pBuf[i];
@@ -554,7 +545,6 @@ namespace BIOS
         public bool getRomPEBiosInfo(string extractPath, string romFile, ref string model, ref string version, ref string date, ref string systemflag)
         {
             bool bFindData = false;
-            string errorName = string.Empty;
             FileInfo fifo = new FileInfo(romFile);
             int size = fifo.Exists ? (int)fifo.Length : 0;
             byte[] data;
@@ -580,7 +570,6 @@ namespace BIOS
                             {
                                 return false;//檔案完結
                             }
-                            data = new byte[size];
                             data = br.ReadBytes(size);
 
                             if (size > 0)
