@@ -198,7 +198,7 @@ namespace BIOS
 
 		public int downloadBios(string downloadPath , string ftpPath , string fileTag , string version)
 		{
-			int intTemp = 0 ,intTemp1 = 0;
+			int percent = 0 ,lastPercent = 0;
 
 			string ftp = "";
 			string fileName = fileTag + version + ".zip";
@@ -227,45 +227,45 @@ namespace BIOS
 
 				FileStream output = new FileStream(Path.Combine(downloadPath, fileName) , FileMode.Create);
 			
-				Stream truestream = response.GetResponseStream();
+				Stream responseStream = response.GetResponseStream();
 							
 				int readCount = 0;
 				byte [] buffer = new byte[BUFSIZE];
 			
 				long total_size = 0;
 
-				readCount = truestream.Read(buffer, 0, BUFSIZE);
+				readCount = responseStream.Read(buffer, 0, BUFSIZE);
 				total_size += readCount;
 			
-				double nn = total_size / BUFSIZE ;
-				intTemp1 = intTemp;
-				intTemp = (int)(nn / size * 100) ;
+				double blocksRead = total_size / BUFSIZE ;
+				lastPercent = percent;
+				percent = (int)(blocksRead / size * 100) ;
 			
-				if(intTemp != intTemp1 )
+				if(percent != lastPercent )
 				{
-					intTemp1 = intTemp;
+					lastPercent = percent;
 				}
 
 				while(readCount > 0)						
 				{
 					output.Write(buffer,0,readCount);
-					readCount = truestream.Read(buffer, 0, BUFSIZE);
+					readCount = responseStream.Read(buffer, 0, BUFSIZE);
 					total_size += readCount;
 				
-					intTemp = (int)(total_size/BUFSIZE/size*100) ;
+					percent = (int)(total_size/BUFSIZE/size*100) ;
 				
-					if(intTemp != intTemp1)
+					if(percent != lastPercent)
 					{
-						AswmEntDebug.WriteLine("<download> percentage " + intTemp.ToString() , DebugSource.Function);
-						intTemp1 = intTemp;					
+						AswmEntDebug.WriteLine("<download> percentage " + percent.ToString() , DebugSource.Function);
+						lastPercent = percent;					
 					}
 				}
 				
-				truestream.Close();
+				responseStream.Close();
 				output.Close();
 				response.Close();
 				
-				return intTemp;
+				return percent;
 			}
 			catch(Exception e)
 			{

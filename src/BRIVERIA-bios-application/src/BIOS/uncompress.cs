@@ -545,8 +545,8 @@ namespace BIOS
         public bool getRomPEBiosInfo(string extractPath, string romFile, ref string model, ref string version, ref string date, ref string systemflag)
         {
             bool bFindData = false;
-            FileInfo fifo = new FileInfo(romFile);
-            int size = fifo.Exists ? (int)fifo.Length : 0;
+            FileInfo romFileInfo = new FileInfo(romFile);
+            int size = romFileInfo.Exists ? (int)romFileInfo.Length : 0;
             byte[] data;
 
             char[] szFlag = { '$', 'A', 'S', 'E', 'X', 'F', 'I', 'R', 'M', '$' };
